@@ -7,7 +7,34 @@
  */
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security;
+
+/// <summary>
+/// The thread and message functions of kernel32 and user32 that the server's message loop calls.
+/// </summary>
+internal static class NativeMethod
+{
+    /// <summary>
+    /// Posted to the main thread to end the message loop.
+    /// </summary>
+    public const int WM_QUIT = 0x0012;
+
+    [DllImport("kernel32.dll")]
+    public static extern uint GetCurrentThreadId();
+
+    [DllImport("user32.dll")]
+    public static extern bool GetMessage(out MSG lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
+
+    [DllImport("user32.dll")]
+    public static extern bool TranslateMessage([In] ref MSG lpMsg);
+
+    [DllImport("user32.dll")]
+    public static extern IntPtr DispatchMessage([In] ref MSG lpMsg);
+
+    [DllImport("user32.dll")]
+    public static extern bool PostThreadMessage(uint idThread, uint Msg, UIntPtr wParam, IntPtr lParam);
+}
 
 /// <summary>
 /// Contains message information from a thread's message queue.
