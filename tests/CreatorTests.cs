@@ -166,5 +166,40 @@ namespace Tests
             Assert.Contains("layer.shp", events.Events[0]);
             Assert.Equal("finished", events.Events[1]);
         }
+    
+        [Fact]
+        public void GroundHeightOfTheGivenGlobeIsAdded()
+        {
+            var target = Files.Temp("out.3dml");
+
+            Create(target, c => c.AddDataSource("t", OnePointLayer(), "[Model]", altitudeOffset: "5",
+                sgworldForTerrainRelativeAltitude: new Stubs.SGWorld(100, 0.001, 0)));
+
+            Assert.Equal(605, Files.Vertices(Files.Meshes(target).Single()[1])[0][2], 6);
+        }
+
+        [Fact]
+        public void RunningGlobeIsFoundForMinusOneOnly()
+        {
+            var globe = new Stubs.SGWorld(100, 0.001, 0);
+            Func<object, double> baseHeight = sgworld =>
+            {
+                var target = Files.Temp("out.3dml");
+                Create(target, c => c.AddDataSource("t", OnePointLayer(), "[Model]", altitudeOffset: "5", sgworldForTerrainRelativeAltitude: sgworld));
+                return Math.Round(Files.Vertices(Files.Meshes(target).Single()[1])[0][2], 6);
+            };
+
+            globe.Register();
+            try
+            {
+                Assert.Equal(605, baseHeight(-1));
+                Assert.Equal(5, baseHeight(0));
+            }
+            finally
+            {
+                globe.Revoke();
+            }
+            Assert.Equal(5, baseHeight(-1));
+        }
     }
 }

@@ -4,9 +4,10 @@
  * ID through CoCreateInstance, and hands EventsInterface a native sink whose vtable holds
  * OnError, OnFinished, OnProgress and OnWarning, each printing its event. Then it runs the script
  * file, one line at a time: "Name = value" sets a property, "Name(arg, ...)" calls a method, with
- * "text", numbers, enum names, null, and globe for the globe stand-in; optional arguments may be
- * left out. "StartGlobe(height, slopeX, slopeY)" starts the globe stand-in and registers it as the
- * active SGWorld object. After BeginCreation or BeginExtraction it waits for OnFinished. At the end
+ * "text" or 'text', numbers, enum names, null, and globe for the globe stand-in; optional
+ * arguments may be left out. "StartGlobe(height, slopeX, slopeY)" starts the globe stand-in and registers it as the
+ * active SGWorld object. After BeginCreation or BeginExtraction it waits for OnFinished before the
+ * next line, unless that line is RequestAbort or another Begin call, and before the end. At the end
  * it releases the object and waits for the server to exit.
  *
  * Run: Client.exe creator|extractor SCRIPT
@@ -86,8 +87,18 @@ namespace Stubs
             Marshal.WriteIntPtr(sink, vtable);
             target.GetType().GetProperty("EventsInterface").SetValue(target, sink.ToInt64());
 
-            foreach (var line in script.Where(l => l.Trim().Length > 0))
+            var running = false;
+            foreach (var line in script.Where(l => l.Trim().Length > 0).Concat(new[] { "" }))
             {
+                // The job clears its token just after OnFinished; a pause lets the next Begin in.
+                if (running && !Regex.IsMatch(line, @"^\s*(RequestAbort|Begin)"))
+                {
+                    Finished.WaitOne();
+                    Thread.Sleep(200);
+                    running = false;
+                }
+                if (line == "")
+                    break;
                 Console.WriteLine("> " + line.Trim());
                 var assignment = Regex.Match(line, @"^\s*(\w+)\s*=\s*(.*?)\s*$");
                 var call = Regex.Match(line, @"^\s*(\w+)\s*\((.*)\)\s*$");
@@ -100,7 +111,7 @@ namespace Stubs
                         continue;
                     }
                     var name = call.Groups[1].Value;
-                    var values = Regex.Matches(call.Groups[2].Value, "\"[^\"]*\"|[^,\\s][^,]*").Cast<Match>().Select(m => m.Value.Trim()).ToArray();
+                    var values = Regex.Matches(call.Groups[2].Value, "'[^']*'|\"[^\"]*\"|[^,\\s][^,]*").Cast<Match>().Select(m => m.Value.Trim()).ToArray();
                     if (name == "StartGlobe")
                     {
                         Globe = new SGWorld(double.Parse(values[0]), double.Parse(values[1]), double.Parse(values[2]));
@@ -110,13 +121,12 @@ namespace Stubs
                     var method = target.GetType().GetMethod(name);
                     var parameters = method.GetParameters();
                     var arguments = parameters.Select((p, i) => i < values.Length ? Convert(values[i], p.ParameterType) : p.DefaultValue).ToArray();
-                    Finished.Reset();
+                    if (!running)
+                        Finished.Reset();
                     var result = method.Invoke(target, arguments);
                     if (method.ReturnType != typeof(void))
                         Console.WriteLine("= " + result);
-                    // The job clears its token just after OnFinished; a pause lets the next Begin in.
-                    if (name.StartsWith("Begin") && Finished.WaitOne())
-                        Thread.Sleep(200);
+                    running |= name.StartsWith("Begin");
                 }
                 catch (Exception ex)
                 {
@@ -131,7 +141,7 @@ namespace Stubs
                 return null;
             if (value == "globe")
                 return Globe;
-            if (value.StartsWith("\""))
+            if (value.StartsWith("\"") || value.StartsWith("'"))
                 value = value.Substring(1, value.Length - 2);
             int number;
             if (type == typeof(object))
