@@ -3,6 +3,7 @@
  * as meeting.
  */
 using System.Collections.Generic;
+using Mono.Data.Sqlite;
 
 namespace ThreeDML.Db
 {
@@ -69,7 +70,7 @@ namespace ThreeDML.Db
             return meshes;
         }
 
-        private Mono.Data.Sqlite.SqliteCommand Query(Mono.Data.Sqlite.SqliteConnection connection, string select, Box3D box, string order = "")
+        private SqliteCommand Query(SqliteConnection connection, string select, Box3D box, string order = "")
         {
             return DbDriver.Command(connection, select + InBox + order, _project.Id,
                 box.MaxX, box.MinX, box.MaxY, box.MinY, box.MaxZ, box.MinZ);
