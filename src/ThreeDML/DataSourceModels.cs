@@ -95,6 +95,7 @@ namespace ThreeDML
             var point = feature.Geometry.Coordinate;
             double scaleX = Number(_scaleX, feature, 1), scaleY = Number(_scaleY, feature, 1), scaleZ = Number(_scaleZ, feature, 1);
             double yaw = Number(_yaw, feature, 0) * Math.PI / 180, pitch = Number(_pitch, feature, 0) * Math.PI / 180, roll = Number(_roll, feature, 0) * Math.PI / 180;
+            double cosYaw = Math.Cos(yaw), sinYaw = Math.Sin(yaw), cosPitch = Math.Cos(pitch), sinPitch = Math.Sin(pitch), cosRoll = Math.Cos(roll), sinRoll = Math.Sin(roll);
             double x0 = point.X + Number(_xOffset, feature, 0), y0 = point.Y + Number(_yOffset, feature, 0);
             double z0 = Number(_altitudeOffset, feature, 0);
             if (_useZValue && !double.IsNaN(point.Z))
@@ -109,14 +110,14 @@ namespace ThreeDML
             {
                 var v = mesh.Vertices[i];
                 double x = v[0] * scaleX, y = v[1] * scaleY, z = v[2] * scaleZ, t;
-                t = x * Math.Cos(roll) + z * Math.Sin(roll);
-                z = -x * Math.Sin(roll) + z * Math.Cos(roll);
+                t = x * cosRoll + z * sinRoll;
+                z = -x * sinRoll + z * cosRoll;
                 x = t;
-                t = y * Math.Cos(pitch) - z * Math.Sin(pitch);
-                z = y * Math.Sin(pitch) + z * Math.Cos(pitch);
+                t = y * cosPitch - z * sinPitch;
+                z = y * sinPitch + z * cosPitch;
                 y = t;
-                t = x * Math.Cos(yaw) + y * Math.Sin(yaw);
-                y = -x * Math.Sin(yaw) + y * Math.Cos(yaw);
+                t = x * cosYaw + y * sinYaw;
+                y = -x * sinYaw + y * cosYaw;
                 x = t;
                 var xy = toTarget(x + x0, y + y0);
                 double[] colour;
