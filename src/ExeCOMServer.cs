@@ -76,6 +76,11 @@ internal sealed class ExeCOMServer
                 throw new ApplicationException("CoRegisterClassObject failed w/err 0x" + hr.ToString("X"));
         }
 
+        // The global server lock count. If it drops to zero, it means that all server instances
+        // are dead and no client has reference to us anymore - so we're eligible to exit completely.
+        // It is reset before the class objects are resumed, so no activation's Lock is wiped.
+        _nLockCnt = 0;
+
         // Tell OLE we're ready to roll!
         var hr2 = COMNative.CoResumeClassObjects();
         // If resuming fails, every non-zero cookie is revoked before the error is thrown.
@@ -93,10 +98,6 @@ internal sealed class ExeCOMServer
 
         // Save main thread ID, so we could exit our program wherever we are later.
         _nMainThreadID = NativeMethod.GetCurrentThreadId();
-
-        // The global server lock count. If it drops to zero, it means that all server instances
-        // are dead and no client has reference to us anymore - so we're eligible to exit completely.
-        _nLockCnt = 0;
 
         // Forces a garbage collection every 5 s, with the first after 5 s.
         _gcTimer = new Timer(GarbageCollect, null, 5000, 5000);

@@ -48,7 +48,7 @@ namespace Tests
                 c.ProjectName = "Town";
                 c.Description = "Three houses";
                 c.ProjectionWKT = Utm32N;
-                Assert.Equal(1, c.AddDataSource("houses", layer, "[Model]", scaleX: "[Scale]", scaleY: "[Scale]", scaleZ: "[Scale]", yaw: "[Yaw]"));
+                Assert.Equal(0, c.AddDataSource("houses", layer, "[Model]", scaleX: "[Scale]", scaleY: "[Scale]", scaleZ: "[Scale]", yaw: "[Yaw]"));
             }, native);
 
             Assert.Equal(new[] { "finished" }, events.Events);
@@ -135,9 +135,9 @@ namespace Tests
 
             Create(target, c =>
             {
-                c.AddDataSource("first", OnePointLayer(), "[Model]");
+                var first = c.AddDataSource("first", OnePointLayer(), "[Model]");
                 c.AddDataSource("second", OnePointLayer(), "[Model]");
-                c.RemoveDataSource(0);
+                c.RemoveDataSource(first);
             });
 
             Assert.Equal("second", Files.Meshes(target).Single()[0]);

@@ -90,11 +90,9 @@ namespace Stubs
             var running = false;
             foreach (var line in script.Where(l => l.Trim().Length > 0).Concat(new[] { "" }))
             {
-                // The job clears its token just after OnFinished; a pause lets the next Begin in.
                 if (running && !Regex.IsMatch(line, @"^\s*(RequestAbort|Begin)"))
                 {
                     Finished.WaitOne();
-                    Thread.Sleep(200);
                     running = false;
                 }
                 if (line == "")

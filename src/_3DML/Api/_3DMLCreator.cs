@@ -161,7 +161,7 @@ namespace _3DML.Api
                 useZValue,
                 zValueUnitsCode,
                 additionalParameters));
-            return CreatorJob.ModelsLayersSources.Count;
+            return CreatorJob.ModelsLayersSources.Count - 1;
         }
 
         public void AddMeshDataSource(string title, string path, string projectionWKT = null)
@@ -217,24 +217,34 @@ namespace _3DML.Api
                 throw;
             }
             var progressTimer = new Timer(1000) { Enabled = true, AutoReset = false };
+            var finished = false;
             progressTimer.Elapsed += (s, e) =>
             {
-                InvokeOnProgress(GetProgress());
-                progressTimer.Start();
+                lock (progressTimer)
+                {
+                    if (finished)
+                        return;
+                    InvokeOnProgress(GetProgress());
+                    progressTimer.Start();
+                }
             };
             progressTimer.Start();
             CreatorJob.ExecuteAsync().ContinueWith((t) =>
             {
-                progressTimer.Stop();
-                progressTimer.Dispose();
+                lock (progressTimer)
+                {
+                    finished = true;
+                    progressTimer.Stop();
+                    progressTimer.Dispose();
+                }
                 if (t.IsFaulted)
                 {
                     InvokeOnError(t.Exception.Flatten().InnerException.Message);
                 }
                 InvokeOnProgress(1);
-                InvokeOnFinished();
                 _3DMLLoggerAppender.OnWarning -= _3DMLLoggerAppender_OnWarning;
                 SynchronizationToken = null;
+                InvokeOnFinished();
             });
         }
 
@@ -269,12 +279,13 @@ namespace _3DML.Api
         //-----------------------------------------------------------------------
         private double GetProgress()
         {
-            if (SynchronizationToken == null)
+            var token = SynchronizationToken;
+            if (token == null)
                 return 0;
-            var eta = SynchronizationToken.BuildProgressStatus.GetEstimatedTimeLeft();
-            if (eta == TimeSpan.MaxValue || SynchronizationToken.BuildProgressStatus.StartTime == DateTime.MinValue)
+            var eta = token.BuildProgressStatus.GetEstimatedTimeLeft();
+            if (eta == TimeSpan.MaxValue || token.BuildProgressStatus.StartTime == DateTime.MinValue)
                 return 0d;
-            var elapsedTime = DateTime.Now.Subtract(SynchronizationToken.BuildProgressStatus.StartTime);
+            var elapsedTime = DateTime.Now.Subtract(token.BuildProgressStatus.StartTime);
             var total = eta.TotalSeconds + elapsedTime.TotalSeconds;
             return Math.Max(0, Math.Min(elapsedTime.TotalSeconds / total, 1));
         }

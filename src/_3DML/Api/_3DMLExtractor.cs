@@ -126,20 +126,35 @@ namespace _3DML.Api
             System.Timers.Timer timer = new System.Timers.Timer(100) { Enabled = true, AutoReset = false };
             // With AutoReset off, each tick restarts the timer only after it has reported.
             // Progress is therefore pushed about every 100 ms from a thread-pool thread, and ticks
-            // never overlap.
-            timer.Elapsed += (s, e) => { InvokeOnProgress(GetProgress()); timer.Start(); };
+            // never overlap. A tick that runs once the continuation has stopped the timer reports
+            // nothing.
+            var finished = false;
+            timer.Elapsed += (s, e) =>
+            {
+                lock (timer)
+                {
+                    if (finished)
+                        return;
+                    InvokeOnProgress(GetProgress());
+                    timer.Start();
+                }
+            };
             timer.Start();
 
             // Setup the process.
             var proc = new Extract3DML(srcDriver, destDriver, this.ExtractionArea, null, this.SynchronizationToken);
             // The continuation runs after success, failure or cancellation alike. It stops the
             // progress timer and reports the first inner exception message of a failure. It then
-            // always raises OnFinished, so OnFinished also follows an error, and only after that
-            // is the token cleared.
+            // clears the token and always raises OnFinished, so OnFinished also follows an error,
+            // and a handler of OnFinished may start the next extraction.
             proc.ExecuteAsync().ContinueWith((t) =>
             {
-                timer.Stop();
-                timer.Dispose();
+                lock (timer)
+                {
+                    finished = true;
+                    timer.Stop();
+                    timer.Dispose();
+                }
 
                 if (t.IsFaulted)
                 {
@@ -147,11 +162,11 @@ namespace _3DML.Api
                     InvokeOnError(t.Exception.Flatten().InnerException.Message);
                 }
 
-                // Notify the system that the task is finished.
-                InvokeOnFinished();
-
                 // Delete the synchronization token
                 this.SynchronizationToken = null;
+
+                // Notify the system that the task is finished.
+                InvokeOnFinished();
             });
         }
 
@@ -204,18 +219,20 @@ namespace _3DML.Api
         /// <returns></returns>
         double GetProgress()
         {
-            if (SynchronizationToken == null)
+            // Read once, as the continuation may clear the token at any moment.
+            var token = SynchronizationToken;
+            if (token == null)
                 return 0;
 
-            var endEstimation = SynchronizationToken.BuildProgressStatus.GetEstimatedTimeLeft();
+            var endEstimation = token.BuildProgressStatus.GetEstimatedTimeLeft();
             // A remaining-time estimate of TimeSpan.MaxValue, or an unset StartTime, is treated as
             // having no estimate yet, so progress reads 0.
-            if (endEstimation == TimeSpan.MaxValue || SynchronizationToken.BuildProgressStatus.StartTime == DateTime.MinValue)
+            if (endEstimation == TimeSpan.MaxValue || token.BuildProgressStatus.StartTime == DateTime.MinValue)
                 return 0;
 
             // Progress is elapsed / (elapsed + remaining). For example, 30 s elapsed with 90 s
             // estimated left gives 30 / 120 = 0.25, and the result is clamped to [0, 1].
-            var startTotal = DateTime.Now.Subtract(SynchronizationToken.BuildProgressStatus.StartTime);
+            var startTotal = DateTime.Now.Subtract(token.BuildProgressStatus.StartTime);
             var totalTestTime = endEstimation.TotalSeconds + startTotal.TotalSeconds;
             return Math.Max(0, Math.Min(startTotal.TotalSeconds / totalTestTime, 1.0));
         }
