@@ -38,8 +38,8 @@ namespace ThreeDML.Db
             var id = Insert("INSERT INTO Mesh (Id, ProjectId, Title, Data) VALUES (@p0, @p1, @p2, @p3)",
                 mesh.Id == 0 ? (object)null : mesh.Id, projectId, mesh.Title, mesh.Data);
             var box = mesh.Box;
-            Insert("INSERT INTO MeshIndex VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
-                id, box.MinX, box.MaxX, box.MinY, box.MaxY, box.MinZ, box.MaxZ);
+            DbDriver.Command(_connection, "INSERT INTO MeshIndex VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+                id, box.MinX, box.MaxX, box.MinY, box.MaxY, box.MinZ, box.MaxZ).ExecuteNonQuery();
         }
 
         /// <summary>
