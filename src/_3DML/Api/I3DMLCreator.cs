@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace _3DML.Api
 {
-    [Guid("174E7257-5317-4CAF-9511-32DA97F6AE0F")]
+    [Guid(GUIDS.I3DMLCreator)]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     [ComVisible(true)]
     public interface I3DMLCreator
@@ -80,7 +80,7 @@ namespace _3DML.Api
     /// </summary>
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [ComVisible(true)]
-    [Guid("23961EC7-70E6-4BE8-AA74-BC0C92EDBAC8")]
+    [Guid(GUIDS.I3DMLCreatorEvents)]
     public interface I3DMLCreatorEvents
     {
         /// <summary>

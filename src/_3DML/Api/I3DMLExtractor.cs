@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace _3DML.Api
 {
-    [Guid("695CC9F0-B12E-4692-AB5C-7FF6659E2DE0")]
+    [Guid(GUIDS.I3DMLExtractor)]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     [ComVisible(true)]
     public interface I3DMLExtractor
@@ -66,7 +66,7 @@ namespace _3DML.Api
     /// </summary>
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [ComVisible(true)]
-    [Guid("4992AD8C-328F-47B7-B540-1E771A6D25E8")]
+    [Guid(GUIDS.I3DMLExtractorEvents)]
     public interface I3DMLExtractorEvents
     {
         /// <summary>

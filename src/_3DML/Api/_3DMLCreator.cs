@@ -9,7 +9,7 @@ using log4net.Appender;
 
 namespace _3DML.Api
 {
-    [Guid("0951E2A2-0D43-4A6D-BD90-3B6FB41DEE60")]
+    [Guid(GUIDS._3DMLCreator)]
     [ClassInterface(ClassInterfaceType.None)]
     [ComSourceInterfaces(typeof(I3DMLCreatorEvents))]
     [ComDefaultInterface(typeof(I3DMLCreator))]
