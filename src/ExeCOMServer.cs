@@ -106,17 +106,16 @@ internal sealed class ExeCOMServer
         _dieTimer = new Timer(_ =>
         {
             if (_nLockCnt == 0 && _nMainThreadID != 0)
-                NativeMethod.PostThreadMessage(_nMainThreadID, (uint)NativeMethod.WM_QUIT, UIntPtr.Zero, IntPtr.Zero);
+                NativeMethod.PostThreadMessage(_nMainThreadID, NativeMethod.WM_QUIT, UIntPtr.Zero, IntPtr.Zero);
         }, null, 60 * 1000, Timeout.Infinite);
     }
 
     private void RunMessageLoop()
     {
         MSG msg;
-        var bRet = false;
         // GetMessage returns false once it takes WM_QUIT, which is how Unlock and the die timer
         // end this loop.
-        while ((bRet = NativeMethod.GetMessage(out msg, IntPtr.Zero, 0, 0)))
+        while (NativeMethod.GetMessage(out msg, IntPtr.Zero, 0, 0))
         {
             NativeMethod.TranslateMessage(ref msg);
             NativeMethod.DispatchMessage(ref msg);
@@ -190,7 +189,7 @@ internal sealed class ExeCOMServer
         if (lockcnt == 0)
         {
             if (_nMainThreadID != 0)
-                NativeMethod.PostThreadMessage(_nMainThreadID, (uint)NativeMethod.WM_QUIT, UIntPtr.Zero, IntPtr.Zero);
+                NativeMethod.PostThreadMessage(_nMainThreadID, NativeMethod.WM_QUIT, UIntPtr.Zero, IntPtr.Zero);
         }
         return lockcnt;
     }
