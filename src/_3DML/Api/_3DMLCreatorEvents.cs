@@ -32,25 +32,25 @@ namespace _3DML.Api
             var lpVtbl = Marshal.ReadIntPtr(implementor).ToInt64();
 
             // Pick the functions from the correct xxxVTbl
-            var errOfft = 0;
+            var errOffset = 0;
             // Slots are read from index 0 with none skipped, so the native vtable must begin with
             // exactly the error, finished, progress and warning functions, in that order.
-            var fun = Marshal.ReadIntPtr(new IntPtr((lpVtbl + IntPtr.Size * errOfft)));
-            OnErrorImpl = (OnErrorDelegate)Marshal.GetDelegateForFunctionPointer(fun, typeof(OnErrorDelegate));
+            var errFunc = Marshal.ReadIntPtr(new IntPtr((lpVtbl + IntPtr.Size * errOffset)));
+            OnErrorImpl = (OnErrorDelegate)Marshal.GetDelegateForFunctionPointer(errFunc, typeof(OnErrorDelegate));
 
-            var finOffset = errOfft + 1;
-            var fun2 = Marshal.ReadIntPtr(new IntPtr((lpVtbl + IntPtr.Size * (finOffset))));
-            OnFinishImpl = (OnFinishDelegate)Marshal.GetDelegateForFunctionPointer(fun2, typeof(OnFinishDelegate));
+            var finOffset = errOffset + 1;
+            var finFunc = Marshal.ReadIntPtr(new IntPtr((lpVtbl + IntPtr.Size * (finOffset))));
+            OnFinishImpl = (OnFinishDelegate)Marshal.GetDelegateForFunctionPointer(finFunc, typeof(OnFinishDelegate));
 
             var progOffset = finOffset + 1;
-            var func3 = Marshal.ReadIntPtr(new IntPtr(lpVtbl + IntPtr.Size * (progOffset)));
-            OnProgressImpl = (OnProgressDelegate)Marshal.GetDelegateForFunctionPointer(func3, typeof(OnProgressDelegate));
+            var progFunc = Marshal.ReadIntPtr(new IntPtr(lpVtbl + IntPtr.Size * (progOffset)));
+            OnProgressImpl = (OnProgressDelegate)Marshal.GetDelegateForFunctionPointer(progFunc, typeof(OnProgressDelegate));
 
             var warnOffset = progOffset + 1;
-            var func4 = Marshal.ReadIntPtr(new IntPtr(lpVtbl + IntPtr.Size * (warnOffset)));
+            var warnFunc = Marshal.ReadIntPtr(new IntPtr(lpVtbl + IntPtr.Size * (warnOffset)));
             // The warning slot reuses the error delegate type because both take the object pointer
             // and one string.
-            OnWarningImpl = (OnErrorDelegate)Marshal.GetDelegateForFunctionPointer(func4, typeof(OnErrorDelegate));
+            OnWarningImpl = (OnErrorDelegate)Marshal.GetDelegateForFunctionPointer(warnFunc, typeof(OnErrorDelegate));
         }
 
         public void OnError(string errorMessage)

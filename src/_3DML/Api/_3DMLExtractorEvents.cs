@@ -30,19 +30,19 @@ namespace _3DML.Api
             var lpVtbl = Marshal.ReadIntPtr(implementor).ToInt64();
 
             // Pick the functions from the correct xxxVTbl
-            var errOfft = 0;
+            var errOffset = 0;
             // No slots are skipped, so the native vtable must begin with the error, finished and
             // progress functions, in exactly that order.
-            var fun = Marshal.ReadIntPtr(new IntPtr((lpVtbl + IntPtr.Size * errOfft)));
-            OnErrorImpl = (OnErrorDelegate)Marshal.GetDelegateForFunctionPointer(fun, typeof(OnErrorDelegate));
+            var errFunc = Marshal.ReadIntPtr(new IntPtr((lpVtbl + IntPtr.Size * errOffset)));
+            OnErrorImpl = (OnErrorDelegate)Marshal.GetDelegateForFunctionPointer(errFunc, typeof(OnErrorDelegate));
 
-            var finOffset = errOfft + 1;
-            var fun2 = Marshal.ReadIntPtr(new IntPtr((lpVtbl + IntPtr.Size * (finOffset))));
-            OnFinishImpl = (OnFinishDelegate)Marshal.GetDelegateForFunctionPointer(fun2, typeof(OnFinishDelegate));
+            var finOffset = errOffset + 1;
+            var finFunc = Marshal.ReadIntPtr(new IntPtr((lpVtbl + IntPtr.Size * (finOffset))));
+            OnFinishImpl = (OnFinishDelegate)Marshal.GetDelegateForFunctionPointer(finFunc, typeof(OnFinishDelegate));
 
             var progOffset = finOffset + 1;
-            var func3 = Marshal.ReadIntPtr(new IntPtr(lpVtbl + IntPtr.Size * (progOffset)));
-            OnProgressImpl = (OnProgressDelegate)Marshal.GetDelegateForFunctionPointer(func3, typeof(OnProgressDelegate));
+            var progFunc = Marshal.ReadIntPtr(new IntPtr(lpVtbl + IntPtr.Size * (progOffset)));
+            OnProgressImpl = (OnProgressDelegate)Marshal.GetDelegateForFunctionPointer(progFunc, typeof(OnProgressDelegate));
         }
 
         public void OnError(string errorMessage)
