@@ -232,9 +232,9 @@ namespace _3DML.Api
 
             // Progress is elapsed / (elapsed + remaining). For example, 30 s elapsed with 90 s
             // estimated left gives 30 / 120 = 0.25, and the result is clamped to [0, 1].
-            var startTotal = DateTime.Now.Subtract(token.BuildProgressStatus.StartTime);
-            var totalTestTime = endEstimation.TotalSeconds + startTotal.TotalSeconds;
-            return Math.Max(0, Math.Min(startTotal.TotalSeconds / totalTestTime, 1.0));
+            var elapsedTime = DateTime.Now.Subtract(token.BuildProgressStatus.StartTime);
+            var totalTime = endEstimation.TotalSeconds + elapsedTime.TotalSeconds;
+            return Math.Max(0, Math.Min(elapsedTime.TotalSeconds / totalTime, 1.0));
         }
 
         /// <summary>
