@@ -176,13 +176,13 @@ namespace _3DML.Api
             string scaleAsString = scale.ToString(CultureInfo.InvariantCulture);
             string xOffsetAsString = xOffset.ToString(CultureInfo.InvariantCulture);
             string yOffsetAsString = yOffset.ToString(CultureInfo.InvariantCulture);
-            object[] ap = null;
+            object[] additionalParameters = null;
             if (!String.IsNullOrEmpty(palettePath))
             {
-                ap = new object[]{palettePath};
+                additionalParameters = new object[]{palettePath};
             }
             return AddModelsDataSource(title, path, "[ModelPath]", CsWKT, xOffsetAsString, yOffsetAsString, altitudeOffset.ToString(CultureInfo.InvariantCulture),
-                                        scaleAsString, scaleAsString, scaleAsString, sgworldForTerrainRelativeAltitude: sgworldForTerrainRelativeAltitude, zValueUnitsCode: zValueUnitsCode, additionalParameters: ap);
+                                        scaleAsString, scaleAsString, scaleAsString, sgworldForTerrainRelativeAltitude: sgworldForTerrainRelativeAltitude, zValueUnitsCode: zValueUnitsCode, additionalParameters: additionalParameters);
         }
 
         public void RemoveDataSource(int index)
